@@ -588,7 +588,7 @@ namespace NetCDF
 						Array.Resize( ref data.dByte, valLength );
 						for( int i = 0; i < valLength; i++ )
 						{
-							tmpBuf[ i ] = ( ( data.dByte[ i ] - Variable.add_offset ) / Variable.scale_factor );
+							tmpBuf[ i ] = ( ( ( Variable.ncType == NetCDFInterop.NcType.NC_DOUBLE ? data.dDouble[ i ] : data.dSingle[ i ] ) - Variable.add_offset ) / Variable.scale_factor );
 							data.dByte[ i ] = ( sbyte )Math.Round( tmpBuf[ i ], 0, MidpointRounding.AwayFromZero );
 						}
 						break;
@@ -596,7 +596,7 @@ namespace NetCDF
 						Array.Resize( ref data.dShort, valLength );
 						for( int i = 0; i < valLength; i++ )
 						{
-							tmpBuf[i] = ( data.dShort[i] - Variable.add_offset ) / Variable.scale_factor;
+							tmpBuf[i] = ( ( Variable.ncType == NetCDFInterop.NcType.NC_DOUBLE ? data.dDouble[i] : data.dSingle[i] ) - Variable.add_offset ) / Variable.scale_factor;
 							data.dShort[ i ] = ( short )Math.Round( tmpBuf[ i ], 0, MidpointRounding.AwayFromZero );
 						}
 						break;
@@ -659,7 +659,7 @@ namespace NetCDF
 				{
 					packData( ref Variable, ref data );
 				}
-				switch( Variable.ncType )
+				switch( Variable.ncPackedDataType )
 				{
 					case NetCDFInterop.NcType.NC_BYTE:
 						if( NetCDFInterop.NetCDF.nc_put_var_schar( ncId, varId, data.dByte ) != 0 )
@@ -777,7 +777,7 @@ namespace NetCDF
 				{
 					packData( ref Variable, ref data );
 				}
-				switch( Variable.ncType )
+				switch( Variable.ncPackedDataType )
 				{
 					case NetCDFInterop.NcType.NC_BYTE:
 						if( ( retVal = NetCDFInterop.NetCDF.nc_put_vara_schar( ncId, varId, start, count, data.dByte ) ) != 0 )

@@ -230,5 +230,37 @@ namespace NetCDFTests
 			Assert.Equal( 1, header.nbVars );
 			Assert.Equal( new[] { 1f, 2f, 3f, 4f }, data.dSingle );
 		}
+
+		[Fact]
+		public void WritingPackedVariableStoresPackedValues()
+		{
+			string source = sampleFile(), path = Path.Combine( folder, "copy.nc" );
+			int ncId;
+			NcHeader header = open( source, out ncId );
+			NcData data = new NcData();
+			readVariable( source, ncId, 1, ref header, ref data );
+			Interop.nc_close( ncId );
+			NcVariable slab = header.Vars[ 1 ];
+			slab.name = "slab";
+			NcData slabData = data;
+			int[] start = { 0 }, count = { 3 };
+
+			ncId = create( path, header.Dims[ 0 ] );
+			Assert.Equal( 0, writeVariable( path, ncId, ref header.Vars[ 1 ], ref data ) );
+			Assert.Equal( 0, writeVariableSubSample( path, ncId, ref slab, ref slabData, ref start, ref count ) );
+			Interop.nc_close( ncId );
+
+			NcHeader copy = open( path, out ncId );
+			for( int varId = 0; varId < 2; varId++ )
+			{
+				short[] stored = new short[ 3 ];
+				NcData unpacked = new NcData();
+				Interop.nc_get_var_short( ncId, varId, stored );
+				readVariable( path, ncId, varId, ref copy, ref unpacked );
+				Assert.Equal( new short[] { 1, 2, 3 }, stored );
+				Assert.Equal( new[] { 12f, 14f, 16f }, unpacked.dSingle );
+			}
+			Interop.nc_close( ncId );
+		}
 	}
 }
