@@ -405,7 +405,7 @@ namespace NetCDF
 				}
 				else
 				{
-					valLength = 0;
+					valLength = 1;
 				}
 				ErrMess = "Error while reading variable " + header.Vars[ varId ].name + " in Netcdf file " + ncFileName;
 				switch( header.Vars[ varId ].ncType )

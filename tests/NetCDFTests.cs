@@ -23,11 +23,12 @@ namespace NetCDFTests
 		}
 
 		//made with the C library alone: dimensions time = 3, x = 2; global title and version;
-		//double grid(time, x) with an attribute of each type; short packed(time) = 1, 2, 3 with scale_factor 2.f and add_offset 10.f
+		//double grid(time, x) with an attribute of each type; short packed(time) = 1, 2, 3 with scale_factor 2.f and add_offset 10.f;
+		//the scalar double depth = 7.5
 		string sampleFile()
 		{
 			string path = Path.Combine( folder, "sample.nc" );
-			int ncId, time, x, grid, packed;
+			int ncId, time, x, grid, packed, depth;
 			Interop.nc_create( path, 0, out ncId );
 			Interop.nc_def_dim( ncId, "time", 3, out time );
 			Interop.nc_def_dim( ncId, "x", 2, out x );
@@ -43,9 +44,11 @@ namespace NetCDFTests
 			Interop.nc_def_var( ncId, "packed", NcType.NC_SHORT, new[] { time }, out packed );
 			Interop.nc_put_att_float( ncId, packed, "scale_factor", new[] { 2f } );
 			Interop.nc_put_att_float( ncId, packed, "add_offset", new[] { 10f } );
+			Interop.nc_def_var( ncId, "depth", NcType.NC_DOUBLE, new int[ 0 ], out depth );
 			Interop.nc_enddef( ncId );
 			Interop.nc_put_var_double( ncId, grid, new[] { 0.5, 1.5, 2.5, 3.5, 4.5, 5.5 } );
 			Interop.nc_put_var_short( ncId, packed, new short[] { 1, 2, 3 } );
+			Interop.nc_put_var_double( ncId, depth, new[] { 7.5 } );
 			Interop.nc_close( ncId );
 			return path;
 		}
@@ -83,7 +86,7 @@ namespace NetCDFTests
 
 			Assert.Equal( "title NC_CHAR sample; version NC_INT 2", describe( header.Attribs ) );
 			Assert.Equal( new[] { "time 3", "x 2" }, header.Dims.Select( d => d.name + " " + d.Value ) );
-			Assert.Equal( 2, header.nbVars );
+			Assert.Equal( 3, header.nbVars );
 			NcVariable grid = header.Vars[ 0 ], packed = header.Vars[ 1 ];
 			Assert.Equal( "grid", grid.name );
 			Assert.Equal( NcType.NC_DOUBLE, grid.ncType );
@@ -119,14 +122,17 @@ namespace NetCDFTests
 			string path = sampleFile();
 			int ncId;
 			NcHeader header = open( path, out ncId );
-			NcData grid = new NcData(), packed = new NcData();
-			int[] start = { 1, 1 }, count = { 2, 1 }, packedStart = { 1 }, packedCount = { 2 };
+			NcData grid = new NcData(), packed = new NcData(), depth = new NcData();
+			int[] start = { 1, 1 }, count = { 2, 1 }, packedStart = { 1 }, packedCount = { 2 }, none = { };
 			readVariableSubSample( path, ncId, 0, ref header, ref grid, ref start, ref count );
 			readVariableSubSample( path, ncId, 1, ref header, ref packed, ref packedStart, ref packedCount );
+			//a scalar has one value, read with empty start and count
+			readVariableSubSample( path, ncId, 2, ref header, ref depth, ref none, ref none );
 			Interop.nc_close( ncId );
 
 			Assert.Equal( new[] { 3.5, 5.5 }, grid.dDouble );
 			Assert.Equal( new[] { 14f, 16f }, packed.dSingle );
+			Assert.Equal( new[] { 7.5 }, depth.dDouble );
 		}
 
 		[Fact]
