@@ -52,8 +52,8 @@ namespace NetCDF
 			public NcAttribute[] Attribs;
 			//Several variables special parameters, to check for packing
 			public bool packedData;
-			public int add_offset;
-			public int scale_factor;
+			public double add_offset;
+			public double scale_factor;
 		}
 
 		public struct NcData
@@ -205,14 +205,14 @@ namespace NetCDF
 								if( header.Vars[ i ].Attribs[ j ].name == "add_offset" )
 								{
 									header.Vars[ i ].packedData = true;
-									header.Vars[ i ].add_offset = int.Parse( header.Vars[ i ].Attribs[ j ].Value );
+									header.Vars[ i ].add_offset = double.Parse( header.Vars[ i ].Attribs[ j ].Value );
 									header.Vars[ i ].ncPackedDataType = ncType;
 									header.Vars[ i ].ncType = header.Vars[ i ].Attribs[ j ].ncType;
 								}
 								else if( header.Vars[ i ].Attribs[ j ].name == "scale_factor" )
 								{
 									header.Vars[ i ].packedData = true;
-									header.Vars[ i ].scale_factor = int.Parse( header.Vars[ i ].Attribs[ j ].Value );
+									header.Vars[ i ].scale_factor = double.Parse( header.Vars[ i ].Attribs[ j ].Value );
 									header.Vars[ i ].ncPackedDataType = ncType;
 									header.Vars[ i ].ncType = header.Vars[ i ].Attribs[ j ].ncType;
 								}
@@ -353,7 +353,7 @@ namespace NetCDF
 						}
 						if( header.Vars[ varId ].packedData )
 						{
-							unpackData( ref data.dSingle, valLength, header.Vars[ varId ].add_offset, header.Vars[ varId ].scale_factor );
+							unpackData( ref data.dSingle, valLength, ( float )header.Vars[ varId ].add_offset, ( float )header.Vars[ varId ].scale_factor );
 						}
 						break;
 					case NetCDFInterop.NcType.NC_INT:
@@ -436,7 +436,7 @@ namespace NetCDF
 						}
 						if( header.Vars[ varId ].packedData )
 						{
-							unpackData( ref data.dSingle, valLength, header.Vars[ varId ].add_offset, header.Vars[ varId ].scale_factor );
+							unpackData( ref data.dSingle, valLength, ( float )header.Vars[ varId ].add_offset, ( float )header.Vars[ varId ].scale_factor );
 						}
 						break;
 					case NetCDFInterop.NcType.NC_INT:

@@ -23,7 +23,8 @@ namespace NetCDFTests
 		}
 
 		//made with the C library alone: dimensions time = 3, x = 2; global title and version;
-		//double grid(time, x) with an attribute of each type; short packed(time) = 1, 2, 3 with scale_factor 2.f and add_offset 10.f;
+		//double grid(time, x) with an attribute of each type;
+		//short packed(time) = 1, 2, 3 with scale_factor 0.5f and add_offset 10.25f;
 		//the scalar double depth = 7.5
 		string sampleFile()
 		{
@@ -42,8 +43,8 @@ namespace NetCDFTests
 			Interop.nc_put_att_short( ncId, grid, "s", new short[] { -3 } );
 			Interop.nc_put_att_schar( ncId, grid, "b", new sbyte[] { 4 } );
 			Interop.nc_def_var( ncId, "packed", NcType.NC_SHORT, new[] { time }, out packed );
-			Interop.nc_put_att_float( ncId, packed, "scale_factor", new[] { 2f } );
-			Interop.nc_put_att_float( ncId, packed, "add_offset", new[] { 10f } );
+			Interop.nc_put_att_float( ncId, packed, "scale_factor", new[] { 0.5f } );
+			Interop.nc_put_att_float( ncId, packed, "add_offset", new[] { 10.25f } );
 			Interop.nc_def_var( ncId, "depth", NcType.NC_DOUBLE, new int[ 0 ], out depth );
 			Interop.nc_enddef( ncId );
 			Interop.nc_put_var_double( ncId, grid, new[] { 0.5, 1.5, 2.5, 3.5, 4.5, 5.5 } );
@@ -95,8 +96,8 @@ namespace NetCDFTests
 			Assert.Equal( new[] { "time", "x" }, grid.dimNames );
 			Assert.Equal( "units NC_CHAR m; d NC_DOUBLE 1.5; f NC_FLOAT 2.5; i NC_INT 7; s NC_SHORT -3; b NC_BYTE 4", describe( grid.Attribs ) );
 			Assert.True( packed.packedData );
-			Assert.Equal( 2, packed.scale_factor );
-			Assert.Equal( 10, packed.add_offset );
+			Assert.Equal( 0.5, packed.scale_factor );
+			Assert.Equal( 10.25, packed.add_offset );
 			Assert.Equal( NcType.NC_FLOAT, packed.ncType );
 			Assert.Equal( NcType.NC_SHORT, packed.ncPackedDataType );
 		}
@@ -113,7 +114,7 @@ namespace NetCDFTests
 			Interop.nc_close( ncId );
 
 			Assert.Equal( new[] { 0.5, 1.5, 2.5, 3.5, 4.5, 5.5 }, grid.dDouble );
-			Assert.Equal( new[] { 12f, 14f, 16f }, packed.dSingle );
+			Assert.Equal( new[] { 10.75f, 11.25f, 11.75f }, packed.dSingle );
 		}
 
 		[Fact]
@@ -131,7 +132,7 @@ namespace NetCDFTests
 			Interop.nc_close( ncId );
 
 			Assert.Equal( new[] { 3.5, 5.5 }, grid.dDouble );
-			Assert.Equal( new[] { 14f, 16f }, packed.dSingle );
+			Assert.Equal( new[] { 11.25f, 11.75f }, packed.dSingle );
 			Assert.Equal( new[] { 7.5 }, depth.dDouble );
 		}
 
@@ -264,7 +265,7 @@ namespace NetCDFTests
 				Interop.nc_get_var_short( ncId, varId, stored );
 				readVariable( path, ncId, varId, ref copy, ref unpacked );
 				Assert.Equal( new short[] { 1, 2, 3 }, stored );
-				Assert.Equal( new[] { 12f, 14f, 16f }, unpacked.dSingle );
+				Assert.Equal( new[] { 10.75f, 11.25f, 11.75f }, unpacked.dSingle );
 			}
 			Interop.nc_close( ncId );
 		}
