@@ -246,6 +246,11 @@ namespace NetCDF
 				}
 				Attr.ncType = ncType;
 				ErrMess = "Error while reading attribute " + Attr.name + " in Netcdf file " + ncFileName;
+				int attLen;
+				if( NetCDFInterop.NetCDF.nc_inq_attlen( ncId, varId, Attr.name, out attLen ) != 0 )
+				{
+					throw new Exception( ErrMess );
+				}
 				switch( Attr.ncType )
 				{
 					case NetCDFInterop.NcType.NC_CHAR:
@@ -257,7 +262,7 @@ namespace NetCDF
 						Attr.Value = val.ToString();
 						break;
 					case NetCDFInterop.NcType.NC_DOUBLE:
-						double[] dVal = new double[ 1 ];
+						double[] dVal = new double[ attLen ];
 						if( NetCDFInterop.NetCDF.nc_get_att_double( ncId, varId, Attr.name, dVal ) != 0 )
 						{
 							throw new Exception( ErrMess );
@@ -265,7 +270,7 @@ namespace NetCDF
 						Attr.Value = dVal[ 0 ].ToString();
 						break;
 					case NetCDFInterop.NcType.NC_FLOAT:
-						float[] sVal = new float[ 1 ];
+						float[] sVal = new float[ attLen ];
 						if( NetCDFInterop.NetCDF.nc_get_att_float( ncId, varId, Attr.name, sVal ) != 0 )
 						{
 							throw new Exception( ErrMess );
@@ -273,7 +278,7 @@ namespace NetCDF
 						Attr.Value = sVal[ 0 ].ToString();
 						break;
 					case NetCDFInterop.NcType.NC_INT:
-						int[] iVal = new int[ 1 ];
+						int[] iVal = new int[ attLen ];
 						if( NetCDFInterop.NetCDF.nc_get_att_int( ncId, varId, Attr.name, iVal ) != 0 )
 						{
 							throw new Exception( ErrMess );
@@ -281,7 +286,7 @@ namespace NetCDF
 						Attr.Value = iVal[ 0 ].ToString();
 						break;
 					case NetCDFInterop.NcType.NC_SHORT:
-						Int16[] i2Val = new Int16[ 1 ];
+						Int16[] i2Val = new Int16[ attLen ];
 						if( NetCDFInterop.NetCDF.nc_get_att_short( ncId, varId, Attr.name, i2Val ) != 0 )
 						{
 							throw new Exception( ErrMess );
@@ -289,7 +294,7 @@ namespace NetCDF
 						Attr.Value = i2Val[ 0 ].ToString();
 						break;
 					case NetCDFInterop.NcType.NC_BYTE:
-						SByte[] i1Val = new SByte[ 1 ];
+						SByte[] i1Val = new SByte[ attLen ];
 						if( NetCDFInterop.NetCDF.nc_get_att_schar( ncId, varId, Attr.name, i1Val ) != 0 )
 						{
 							throw new Exception( ErrMess );

@@ -53,6 +53,14 @@ namespace NetCDFInterop
 			return status;
 		}
 
+		public static int nc_inq_attlen( int ncId, int varId, string name, out int length )
+		{
+			IntPtr cLength;
+			int status = inq_attlen( ncId, varId, name, out cLength );
+			length = ( int )cLength;
+			return status;
+		}
+
 		public static int nc_def_dim( int ncId, string name, int length, out int dimId )
 		{
 			return def_dim( ncId, name, ( IntPtr )length, out dimId );
@@ -101,14 +109,14 @@ namespace NetCDFInterop
 
 		public static int nc_get_att_text( int ncId, int varId, string name, out string value, int maxLength )
 		{
-			IntPtr length;
+			int length;
 			value = "";
-			int status = inq_attlen( ncId, varId, name, out length );
+			int status = nc_inq_attlen( ncId, varId, name, out length );
 			if( status != 0 )
 			{
 				return status;
 			}
-			byte[] text = new byte[ ( int )length ];
+			byte[] text = new byte[ length ];
 			status = get_att_text( ncId, varId, name, text );
 			value = Encoding.UTF8.GetString( text );
 			if( value.Length > maxLength )

@@ -23,7 +23,7 @@ namespace NetCDFTests
 		}
 
 		//made with the C library alone: dimensions time = 3, x = 2; global title and version;
-		//double grid(time, x) with an attribute of each type;
+		//double grid(time, x) with an attribute of each type, two values in each numeric one;
 		//short packed(time) = 1, 2, 3 with scale_factor 0.5f and add_offset 10.25f;
 		//the scalar double depth = 7.5
 		string sampleFile()
@@ -37,11 +37,11 @@ namespace NetCDFTests
 			Interop.nc_put_att_int( ncId, -1, "version", new[] { 2 } );
 			Interop.nc_def_var( ncId, "grid", NcType.NC_DOUBLE, new[] { time, x }, out grid );
 			Interop.nc_put_att_text( ncId, grid, "units", "m" );
-			Interop.nc_put_att_double( ncId, grid, "d", new[] { 1.5 } );
-			Interop.nc_put_att_float( ncId, grid, "f", new[] { 2.5f } );
-			Interop.nc_put_att_int( ncId, grid, "i", new[] { 7 } );
-			Interop.nc_put_att_short( ncId, grid, "s", new short[] { -3 } );
-			Interop.nc_put_att_schar( ncId, grid, "b", new sbyte[] { 4 } );
+			Interop.nc_put_att_double( ncId, grid, "d", new[] { 1.5, 9 } );
+			Interop.nc_put_att_float( ncId, grid, "f", new[] { 2.5f, 9 } );
+			Interop.nc_put_att_int( ncId, grid, "i", new[] { 7, 9 } );
+			Interop.nc_put_att_short( ncId, grid, "s", new short[] { -3, 9 } );
+			Interop.nc_put_att_schar( ncId, grid, "b", new sbyte[] { 4, 9 } );
 			Interop.nc_def_var( ncId, "packed", NcType.NC_SHORT, new[] { time }, out packed );
 			Interop.nc_put_att_float( ncId, packed, "scale_factor", new[] { 0.5f } );
 			Interop.nc_put_att_float( ncId, packed, "add_offset", new[] { 10.25f } );
