@@ -68,7 +68,7 @@ class Program
 		{
 			return "\"" + Encoding.UTF8.GetString( data.dChar ) + "\"";
 		}
-		Array numbers = ( Array )data.dByte ?? ( Array )data.dShort ?? ( Array )data.dInt ?? ( Array )data.dSingle ?? ( Array )data.dDouble ?? new int[ 0 ];
+		Array numbers = data.dByte ?? data.dShort ?? data.dInt ?? data.dSingle ?? ( Array )data.dDouble ?? new int[ 0 ];
 		return string.Join( ", ", numbers.Cast<object>() );
 	}
 }
